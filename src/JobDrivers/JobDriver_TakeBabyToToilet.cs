@@ -2,9 +2,9 @@
  * Drives a caretaker to pick up a baby or toddler (target A), carry it to a toilet (target B),
  * empty its bladder there and set it down. Both targets are reserved up front, and a jump skips
  * the pickup steps when the caretaker already carries the child. The toilet toil calls dump every
- * tick with a 900-tick duration. Its end condition reports success once the bladder level reaches
- * 1 or the need is missing. A final instant toil drops the child at its owned bed position, or
- * else beside the caretaker.
+ * tick with a 900-tick duration. Its end condition moves on to the next toil once the bladder
+ * level reaches 1 or the need is missing. A final instant toil drops the child at its owned bed
+ * position, or else beside the caretaker.
  */
 using System.Collections.Generic;
 using DubsBadHygiene;
@@ -73,9 +73,9 @@ public class JobDriver_TakeBabyToToilet : JobDriver
         {
             var bladder = Baby.needs?.TryGetNeed<Need_Bladder>();
             // A missing bladder counts as done, so the toil cannot wait on a need the child no
-            // longer has.
+            // longer has. The job goes on to the drop toil rather than ending here.
             if (bladder == null || bladder.CurLevel >= 1f)
-                return JobCondition.Succeeded;
+                ReadyForNextToil();
             return JobCondition.Ongoing;
         });
         yield return useToilet;
