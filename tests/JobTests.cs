@@ -94,17 +94,19 @@ public class JobTests
         Assert.Equal(expectedTarget, job.targetA.ToString());
         Assert.Equal(Verse.AI.JobCondition.Succeeded, caretaker.jobs.lastJobEndCondition);
         Assert.Equal(0.7f, child.needs.TryGetNeed<Need_Thirst>()!.CurLevel, 3);
+        Assert.Empty(caretaker.inventory.innerContainer);
     }
 
     [Theory]
-    [InlineData(true, 4, 14)]
-    [InlineData(false, 14, 15)]
-    public void Toilet_job_empties_the_bladder_and_puts_the_baby_down(bool withBed, int x, int z)
+    [InlineData(4, 14, 14, 15)]
+    [InlineData(13, 13, 13, 13)]
+    [InlineData(-1, -1, 14, 15)]
+    public void Toilet_job_empties_the_bladder_and_puts_the_baby_down(int bedX, int bedZ, int x, int z)
     {
         var map = Game.NewMap(out var caretaker);
         var baby = Game.Child(map, LifeStageDefOf.HumanlikeBaby, 5, 12, bladder: 0.1f);
         baby.asleep = true;
-        if (withBed) baby.ownership.OwnedBed = (Building)Program.Spawn(ThingDefOf.Bed, map, 4, 14);
+        if (bedX >= 0) baby.ownership.OwnedBed = (Building)Program.Spawn(ThingDefOf.Bed, map, bedX, bedZ);
         Program.Spawn(Program.Def("DBH_Toilet"), map, 15, 15);
 
         Assert.Equal("TakeBabyToToilet", Program.DoWork(map, caretaker)!.def.defName);

@@ -131,12 +131,12 @@ public class JobDriver_CHP_AdministerFluids : JobDriver
 
     /// <summary>
     /// Bottle creation toils — create a fresh DBH_WaterBottle
-    /// in caretaker's inventory.
+    /// carried by the caretaker, for the administer toil to use up.
     /// </summary>
     private Toil FillBottleFromBuilding()
     {
-        // Creates a new bottle in the caretaker's inventory rather than drawing from the building;
-        // FillBottleFromCell does the same.
+        // Creates a new carried bottle rather than drawing from the building; FillBottleFromCell
+        // does the same.
         Toil t = ToilMaker.MakeToil("FillBottleFromBuilding");
         t.initAction = () =>
         {
@@ -144,7 +144,7 @@ public class JobDriver_CHP_AdministerFluids : JobDriver
             var bottle = ThingMaker.MakeThing(DubDef.DBH_WaterBottle);
             if (bottle != null)
             {
-                pawn!.inventory.innerContainer.TryAdd(bottle);
+                pawn!.carryTracker.TryStartCarry(bottle, 1);
             }
         };
         t.defaultCompleteMode = ToilCompleteMode.Instant;
@@ -160,7 +160,7 @@ public class JobDriver_CHP_AdministerFluids : JobDriver
             var bottle = ThingMaker.MakeThing(DubDef.DBH_WaterBottle);
             if (bottle != null)
             {
-                pawn!.inventory.innerContainer.TryAdd(bottle);
+                pawn!.carryTracker.TryStartCarry(bottle, 1);
             }
         };
         t.defaultCompleteMode = ToilCompleteMode.Instant;

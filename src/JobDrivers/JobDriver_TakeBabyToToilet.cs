@@ -2,9 +2,9 @@
  * Drives a caretaker to pick up a baby or toddler (target A), carry it to a toilet (target B),
  * empty its bladder there and set it down. Both targets are reserved up front, and a jump skips
  * the pickup steps when the caretaker already carries the child. The toilet toil calls dump every
- * tick with a 900-tick duration. Its end condition moves on to the next toil once the bladder
+ * tick for at most 900 ticks. Its end condition moves on to the next toil once the bladder
  * level reaches 1 or the need is missing. A final instant toil drops the child at its owned bed
- * position, or else beside the caretaker.
+ * position when that bed is beside the caretaker, or else beside the caretaker.
  */
 using System.Collections.Generic;
 using DubsBadHygiene;
@@ -66,7 +66,7 @@ public class JobDriver_TakeBabyToToilet : JobDriver
                 bladder?.dump();
             },
             defaultDuration = 900,
-            defaultCompleteMode = ToilCompleteMode.FinishedBusy,
+            defaultCompleteMode = ToilCompleteMode.Delay,
             handlingFacing = true
         };
         useToilet.AddEndCondition(() =>
@@ -84,12 +84,13 @@ public class JobDriver_TakeBabyToToilet : JobDriver
         {
             initAction = () =>
             {
-                // The drop position is the owned bed if there is one. Otherwise it is the
-                // standable, unforbidden neighbour of the caretaker closest to the toilet by
+                // The drop position is the owned bed when it is beside the caretaker. Otherwise it
+                // is the standable, unforbidden neighbour of the caretaker closest to the toilet by
                 // squared distance (for example, 2 beats 5). Failing that, it is the child's own
                 // position. ThingPlaceMode.Near lets placement shift to a nearby cell.
                 IntVec3 dropPos = Baby.Position;
-                if (Baby.ownership?.OwnedBed != null)
+                if (Baby.ownership?.OwnedBed != null &&
+                    Baby.ownership.OwnedBed.Position.AdjacentTo8WayOrInside(pawn.Position))
                 {
                     dropPos = Baby.ownership.OwnedBed.Position;
                 }
@@ -101,7 +102,7 @@ public class JobDriver_TakeBabyToToilet : JobDriver
                     {
                         if (cell.Standable(pawn.Map) &&
                             cell.IsForbidden(pawn) == false &&
-                            pawn.Map.reachability.CanReach(cell, cell, PathEndMode.OnCell,
+                            pawn.Map.reachability.CanReach(pawn.Position, cell, PathEndMode.OnCell,
                                 TraverseParms.For(pawn)))
                         {
                             float dist = cell.DistanceToSquared(Toilet.Position);

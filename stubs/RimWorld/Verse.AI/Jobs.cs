@@ -17,7 +17,7 @@ public enum PathEndMode { None, OnCell, Touch, ClosestTouch, InteractionCell }
 
 public enum JobCondition { None, Ongoing, Succeeded, Incompletable }
 
-public enum ToilCompleteMode { Instant, Delay, FinishedBusy }
+public enum ToilCompleteMode { Instant, Delay }
 
 public class Job(JobDef def)
 {

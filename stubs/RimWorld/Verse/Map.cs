@@ -25,6 +25,7 @@ public struct IntVec3 : IEquatable<IntVec3>
     public bool IsValid => x >= 0 && z >= 0;
 
     public int DistanceToSquared(IntVec3 other) => (x - other.x) * (x - other.x) + (z - other.z) * (z - other.z);
+    public bool AdjacentTo8WayOrInside(IntVec3 other) => Math.Abs(x - other.x) <= 1 && Math.Abs(z - other.z) <= 1;
     public bool InBounds(Map map) => x >= 0 && z >= 0 && x < map.Size.x && z < map.Size.z;
 
     public static bool operator ==(IntVec3 a, IntVec3 b) => a.x == b.x && a.z == b.z;
