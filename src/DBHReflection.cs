@@ -57,8 +57,7 @@ public static class DBHReflection
         {
             // The method is invoked as static with a null target. The argument array must match
             // the target's parameter order, and a mismatch throws and is caught below.
-            object result = m_FindBestToilet.Invoke(null, [pawn, urgent, range]);
-            if (result is LocalTargetInfo local) return local;
+            if (m_FindBestToilet.Invoke(null, [pawn, urgent, range]) is LocalTargetInfo local) return local;
         }
         catch { }
         return LocalTargetInfo.Invalid;
@@ -97,8 +96,7 @@ public static class DBHReflection
                 }
             }
 
-            object result = m_FindBestDrink.Invoke(null, [pawn, user, urgent, range, regions]);
-            if (result is LocalTargetInfo local) return local;
+            if (m_FindBestDrink.Invoke(null, [pawn, user, urgent, range, regions]) is LocalTargetInfo local) return local;
         }
         catch { }
         finally

@@ -28,7 +28,7 @@ public class JobDriver_CHP_AdministerFluids : JobDriver
         // cells are.
         if (job.targetA.HasThing)
         {
-            if (pawn?.inventory == null || !pawn!.inventory.Contains(TargetThingA))
+            if (pawn?.inventory == null || !pawn.inventory.Contains(TargetThingA))
             {
                 if (!pawn.Reserve(DrinkSource, job, 1, -1, null, errorOnFailed))
                     return false;
@@ -54,7 +54,7 @@ public class JobDriver_CHP_AdministerFluids : JobDriver
 
         // Both flags are computed once when the toils are built, and they fix the fetch path for
         // the rest of the job.
-        bool fromInventory = pawn?.inventory != null && pawn!.inventory.Contains(TargetThingA);
+        bool fromInventory = pawn?.inventory != null && pawn.inventory.Contains(TargetThingA);
         bool isBuilding = TargetThingA is Building;
 
         // Water bottle already in inventory: move it to the carrier
@@ -144,7 +144,7 @@ public class JobDriver_CHP_AdministerFluids : JobDriver
             var bottle = ThingMaker.MakeThing(DubDef.DBH_WaterBottle);
             if (bottle != null)
             {
-                pawn!.carryTracker.TryStartCarry(bottle, 1);
+                pawn.carryTracker.TryStartCarry(bottle, 1);
             }
         };
         t.defaultCompleteMode = ToilCompleteMode.Instant;
@@ -160,7 +160,7 @@ public class JobDriver_CHP_AdministerFluids : JobDriver
             var bottle = ThingMaker.MakeThing(DubDef.DBH_WaterBottle);
             if (bottle != null)
             {
-                pawn!.carryTracker.TryStartCarry(bottle, 1);
+                pawn.carryTracker.TryStartCarry(bottle, 1);
             }
         };
         t.defaultCompleteMode = ToilCompleteMode.Instant;

@@ -100,8 +100,7 @@ public static class Patch_NeedThirstInterval
         if (fallbackDehydration == null || dbhDehydrationField == null) return true;
 
         // Ensure DBHDehydration is never null
-        object? currentValue = dbhDehydrationField.GetValue(null);
-        if (currentValue != null) return true;
+        if (dbhDehydrationField.GetValue(null) != null) return true;
 
         // Set fallback
         dbhDehydrationField.SetValue(null, fallbackDehydration);

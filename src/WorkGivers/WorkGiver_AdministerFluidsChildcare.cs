@@ -54,7 +54,7 @@ public class WorkGiver_AdministerFluidsChildcare : WorkGiver_Scanner
 
         // The full source search runs here, so a child is offered only when a water job can
         // actually be built for it.
-        return TryFindWaterJob(pawn!, (Pawn)t, thirst) != null;
+        return TryFindWaterJob(pawn, patient, thirst) != null;
     }
 
     public override Job JobOnThing(Pawn pawn, Thing t, bool forced = false)
@@ -63,8 +63,7 @@ public class WorkGiver_AdministerFluidsChildcare : WorkGiver_Scanner
         var thirst = patient.needs?.TryGetNeed<Need_Thirst>();
         if (thirst == null) return null;
 
-        var job = TryFindWaterJob(pawn, patient, thirst);
-        return job;
+        return TryFindWaterJob(pawn, patient, thirst);
     }
 
     /// <summary>

@@ -47,7 +47,7 @@ public class WorkGiver_TakeToToilet : WorkGiver_Scanner
         if (bladder == null || bladder.CurLevel >= 0.5f)
             return false;
 
-        bool isBaby = child!.ageTracker?.CurLifeStage == LifeStageDefOf.HumanlikeBaby;
+        bool isBaby = child.ageTracker?.CurLifeStage == LifeStageDefOf.HumanlikeBaby;
         if (isBaby && !FoodUtility.ShouldBeFedBySomeone(child) && !child.Downed && child.Awake())
         {
             return false;
