@@ -90,7 +90,7 @@ public static class DBHReflection
                     if (originalDef == null)
                     {
                         // Set to WoodLog as a stand-in ThingDef while the field is null
-                        fiField.SetValue(null, RimWorld.ThingDefOf.WoodLog);
+                        fiField.SetValue(null, ThingDefOf.WoodLog);
                         nullSwapped = true;
                     }
                 }

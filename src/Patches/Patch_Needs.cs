@@ -75,7 +75,7 @@ public static class Patch_BindNeedClampFood
 /// Before Need_Thirst.NeedInterval runs, make sure DubDef.DBHDehydration
 /// is set, falling back to CHP_Dehydration if it is null.
 /// </summary>
-[HarmonyPatch(typeof(DubsBadHygiene.Need_Thirst), nameof(DubsBadHygiene.Need_Thirst.NeedInterval))]
+[HarmonyPatch(typeof(Need_Thirst), nameof(Need_Thirst.NeedInterval))]
 public static class Patch_NeedThirstInterval
 {
     private static HediffDef? fallbackDehydration;

@@ -103,7 +103,7 @@ public class WorkGiver_AdministerFluidsChildcare : WorkGiver_Scanner
         }
 
         // 2. Use DBH's FindBestDrink which checks water sources + nearby buildings
-        var drinkSource = ChildcareHygienePatch.DBHReflection.FindBestDrink(
+        var drinkSource = DBHReflection.FindBestDrink(
             pawn, patient, thirst.CurLevel <= 0f, 9999f, 9999);
         if (drinkSource.IsValid)
         {
