@@ -62,8 +62,8 @@ public static class ChildcareHygienePatchMod
             var fName = "DBHDehydration";
             var t_DubDef = Type.GetType("DubsBadHygiene.DubDef, BadHygiene");
             if (t_DubDef == null) return;
-            var fi = t_DubDef.GetField(fName, BindingFlags.Public | BindingFlags.Static);
-            if (fi != null && fi.GetValue(null) == null)
+            var dbhDehydrationField = t_DubDef.GetField(fName, BindingFlags.Public | BindingFlags.Static);
+            if (dbhDehydrationField != null && dbhDehydrationField.GetValue(null) == null)
             {
                 // The add-on's own definition name is tried first, then this mod's
                 // CHP_Dehydration; GetNamed with false returns null instead of logging an error.
@@ -71,7 +71,7 @@ public static class ChildcareHygienePatchMod
                     ?? DefDatabase<HediffDef>.GetNamed("CHP_Dehydration", false);
                 if (hediffDef != null)
                 {
-                    fi.SetValue(null, hediffDef);
+                    dbhDehydrationField.SetValue(null, hediffDef);
                     Log.Message("[ChildcareHygienePatch] Fixed null DubDef.DBHDehydration reference.");
                 }
                 else

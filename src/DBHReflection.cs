@@ -81,16 +81,16 @@ public static class DBHReflection
             // ThingDef to avoid NullReferenceException.
             if (t_DubDef != null)
             {
-                var fiField = t_DubDef.GetField("DBH_WaterBottle", BindingFlags.Public | BindingFlags.Static);
-                if (fiField != null)
+                var waterBottleField = t_DubDef.GetField("DBH_WaterBottle", BindingFlags.Public | BindingFlags.Static);
+                if (waterBottleField != null)
                 {
-                    originalDef = fiField.GetValue(null) as ThingDef;
+                    originalDef = waterBottleField.GetValue(null) as ThingDef;
                     // The field is written only when it was null, and nullSwapped records that, so
                     // the finally block restores the value only for calls that changed it.
                     if (originalDef == null)
                     {
                         // Set to WoodLog as a stand-in ThingDef while the field is null
-                        fiField.SetValue(null, ThingDefOf.WoodLog);
+                        waterBottleField.SetValue(null, ThingDefOf.WoodLog);
                         nullSwapped = true;
                     }
                 }
@@ -104,10 +104,10 @@ public static class DBHReflection
             // Restore the original static value
             if (nullSwapped && t_DubDef != null)
             {
-                var fiField = t_DubDef.GetField("DBH_WaterBottle", BindingFlags.Public | BindingFlags.Static);
+                var waterBottleField = t_DubDef.GetField("DBH_WaterBottle", BindingFlags.Public | BindingFlags.Static);
                 // originalDef is null on this path, so this returns the field to its prior null
                 // state, even when the invoke threw.
-                fiField?.SetValue(null, originalDef);
+                waterBottleField?.SetValue(null, originalDef);
             }
         }
 
